@@ -91,9 +91,9 @@ namespace CounterStrikeSharp.API.Core
 namespace CounterStrikeSharp.API.Core.Attributes
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class MinimumApiVersion(int version) : Attribute
+    public class MinimumApiVersion : Attribute
     {
-        public int Version => version;
+        public MinimumApiVersion(int version) { }
     }
 }
 

@@ -13,7 +13,7 @@ namespace CounterStrikeSharp.API;
 public static class Server
 {
     public static string MapName { get; set; } = "";
-    public static float CurrentTime { get; private set; }
+    internal static float CurrentTime { get; private set; }
     public static readonly List<CCSPlayerController> Players = new();
 
     internal static readonly List<Timer> Timers = new();
