@@ -63,7 +63,7 @@ namespace CounterStrikeSharp.API.Core
         public void PrintToChat(string message)
         {
             var text = string.Concat(message.Where(c => c >= ' '));
-            lock (Chat) Chat.Add(text);
+            Chat.Add(text);
             Console.WriteLine($"[chat -> {PlayerName}]{text}");
         }
     }
@@ -112,9 +112,9 @@ namespace CounterStrikeSharp.API.Modules.Timers
 
     public class Timer(float interval, Action callback, TimerFlags? flags)
     {
-        public float Interval => interval;
-        public Action Callback => callback;
-        public TimerFlags? Flags => flags;
+        internal float Interval => interval;
+        internal Action Callback => callback;
+        internal TimerFlags? Flags => flags;
         internal float Due { get; set; }
     }
 }
