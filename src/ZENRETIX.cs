@@ -249,7 +249,7 @@ public class ZENRETIX : BasePlugin, IPluginConfig<ZENRETIXConfig>
         if (!IsJailBreakMap())
             return HookResult.Continue;
 
-        var winner = (CsTeam)(byte)e.Winner;
+        var winner = (CsTeam)e.Winner;
         var aliveTs = Utilities.GetPlayers()
             .Where(p => IsHumanPlayer(p) && p!.Team == CsTeam.Terrorist && p.PawnIsAlive)
             .ToList();
@@ -386,10 +386,7 @@ public class ZENRETIX : BasePlugin, IPluginConfig<ZENRETIXConfig>
             }
             catch (Exception ex)
             {
-                // Keeps the exception in a local so the deferred log call can use it on the next
-                // frame.
-                var fex = ex;
-                Server.NextFrame(() => Logger.LogWarning("[ZENRETIX] Komut sorgu hatasi: " + fex.Message));
+                Server.NextFrame(() => Logger.LogWarning("[ZENRETIX] Komut sorgu hatasi: " + ex.Message));
             }
         });
     }
@@ -512,15 +509,13 @@ public class ZENRETIX : BasePlugin, IPluginConfig<ZENRETIXConfig>
                 catch (Exception ex)
                 {
                     RestoreDeltas(drained);
-                    var fex = ex;
-                    Server.NextFrame(() => Logger.LogWarning("[ZENRETIX] Gonderim hatasi: " + fex.Message));
+                    Server.NextFrame(() => Logger.LogWarning("[ZENRETIX] Gonderim hatasi: " + ex.Message));
                 }
             });
         }
         catch (Exception ex)
         {
-            var fex = ex;
-            Logger.LogWarning("[ZENRETIX] Oyuncu verisi toplama hatasi: " + fex.Message);
+            Logger.LogWarning("[ZENRETIX] Oyuncu verisi toplama hatasi: " + ex.Message);
         }
     }
 }
