@@ -1,10 +1,3 @@
-using CounterStrikeSharp.API;
-using CounterStrikeSharp.API.Core;
-using CounterStrikeSharp.API.Modules.Timers;
-using Microsoft.Extensions.Logging;
-using System.Collections.Concurrent;
-using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace ZENRETIX;
