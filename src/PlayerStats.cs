@@ -50,7 +50,7 @@ internal sealed class PlayerLookupResponse
     /// <summary>
     /// Stays null when the response omits "ranks", so check it before reading.
     /// </summary>
-    [JsonPropertyName("ranks")] public PlayerLookupRanks Ranks { get; set; }
+    [JsonPropertyName("ranks")] public PlayerLookupRanks? Ranks { get; set; }
     [JsonPropertyName("profileUrl")] public string ProfileUrl { get; set; } = "";
 }
 
